@@ -5,8 +5,6 @@ using Avalonia.Layout;
 
 namespace ZaldaDex.Cookbook;
 
-public enum DialogResult { Closed, Primary, Secondary }
-
 /// Modal window with a scrolled body and a fixed button row: the X11 analogue of the
 /// Android dialog, with the same buttons.
 public sealed class DialogWindow {
@@ -14,10 +12,10 @@ public sealed class DialogWindow {
     private readonly Button primaryButton;
     private readonly ScrollViewer scroll;
     /// <summary>
-    /// Stays Closed unless the primary or secondary button sets it, so the window's X and the close
-    /// button both report Closed.
+    /// Stays None unless the primary or secondary button sets it, so the window's X and the close
+    /// button both report None.
     /// </summary>
-    private DialogResult result = DialogResult.Closed;
+    private DialogResult result = DialogResult.None;
 
     public DialogWindow(string title, Control content, string? primary, string close, string? secondary = null, double width = 520, double height = 0) {
         window = new Window {

@@ -8,11 +8,11 @@ namespace ZaldaDex.Cookbook;
 
 public static class Program {
     /// Owns the exit status via `Environment.Exit` instead of returning. Unobserved task
-    /// exceptions are swallowed, and an unhandled exception ends the process with status 0.
+    /// exceptions are swallowed, and an unhandled exception ends the process with status 1.
     [STAThread]
     public static int Main(string[] args) {
         TaskScheduler.UnobservedTaskException += (_, e) => e.SetObserved();
-        AppDomain.CurrentDomain.UnhandledException += (_, _) => Environment.Exit(0);
+        AppDomain.CurrentDomain.UnhandledException += (_, _) => Environment.Exit(1);
         // The lifetime's return value becomes the process exit status below.
         var code = BuildAvaloniaApp()
             .StartWithClassicDesktopLifetime(args);

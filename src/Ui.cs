@@ -14,8 +14,8 @@ public static class Ui {
         => new TextBlock { Text = text, FontSize = 28, FontWeight = FontWeight.Bold, TextWrapping = TextWrapping.Wrap };
     public static TextBlock Subtitle(string text)
         => new TextBlock { Text = text, FontSize = 20, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
-    public static TextBlock Body(string text, bool muted = false)
-        => new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Opacity = muted ? 0.7 : 1 };
+    public static TextBlock Body(string text, bool muted = false, bool wrap = true)
+        => new TextBlock { Text = text, TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap, Opacity = muted ? 0.7 : 1 };
     public static TextBlock Strong(string text)
         => new TextBlock { Text = text, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
 

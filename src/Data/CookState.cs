@@ -3,6 +3,7 @@ using System.Linq;
 
 namespace ZaldaDex.Cookbook.Data;
 
+public sealed record OwnIngredient(string Name, double? Qty, string Unit, string Scaling, string? Note, string? FoodId);
 public sealed record OwnStep(string Text, int? TimerSec, string? Stage);
 public sealed record OwnRecipe(
     string Id, string Title, string Intro, string? Tips, string? Cuisine,

@@ -41,7 +41,7 @@ public static class RecipeDetail
 
         var header = Ui.Stack(2,
             Ui.Title(r.Title.For(L10n.Language)),
-            Ui.Body($"{r.Cuisine.For(L10n.Language)}{(r.Cuisine.For(L10n.Language).Length > 0 ? " · " : "")}{L10n.L("prep_time")} {L10n.L("minutes_short", r.PrepMin)} · {L10n.L("cook_time")} {L10n.L("minutes_short", r.CookMin)} · {catalog.Level(r.Difficulty, L10n.Language)}", dim: true));
+            Ui.Body($"{r.Cuisine.For(L10n.Language)}{(r.Cuisine.For(L10n.Language).Length > 0 ? " · " : "")}{L10n.L("prep_time")} {L10n.L("minutes_short", r.PrepMin)} · {L10n.L("cook_time")} {L10n.L("minutes_short", r.CookMin)} · {catalog.Level(r.Difficulty, L10n.Language)}", muted: true));
 
         // With a photo, the photo becomes the header and the title row sits under it; otherwise
         // the icon is shown to the left of the title.
@@ -53,11 +53,11 @@ public static class RecipeDetail
         {
             var author = App.Session.State?.Shared.FirstOrDefault(x => x.Id == r.Id)?.OwnerName;
             if (!string.IsNullOrEmpty(author))
-                page.Children.Add(Ui.Body(L10n.L("shared_by", author), dim: true));
+                page.Children.Add(Ui.Body(L10n.L("shared_by", author), muted: true));
         }
         if (r.Intro.For(L10n.Language).Length > 0) page.Children.Add(Ui.Body(r.Intro.For(L10n.Language)));
         if (r.Tags.Count > 0)
-            page.Children.Add(Ui.Body(string.Join(" · ", r.Tags.Select(t => catalog.Tag(t, L10n.Language))), dim: true));
+            page.Children.Add(Ui.Body(string.Join(" · ", r.Tags.Select(t => catalog.Tag(t, L10n.Language))), muted: true));
 
         var actions = Ui.Row(8, cook);
         // Owners get edit and delete; anyone else signed in may copy a recipe that is in the local
@@ -106,7 +106,7 @@ public static class RecipeDetail
         };
 
         page.Children.Add(Ui.Subtitle(L10n.L("ingredients_title")));
-        page.Children.Add(Ui.Body(L10n.L("servings"), dim: true));
+        page.Children.Add(Ui.Body(L10n.L("servings"), muted: true));
         page.Children.Add(box);
         page.Children.Add(Ui.Card(Ui.Stack(4,
             r.Ingredients.Select(i => Ui.Body(Quantities.Line(catalog, i, r.Servings, servings, L10n.Language, L10n.Culture, imperial))).ToArray())));
@@ -144,7 +144,7 @@ public static class RecipeDetail
             var body = Ui.Stack(2, Ui.Body(s.Text.For(L10n.Language)));
             // Timers are shown in whole minutes rounded up, so 61 seconds shows as 2 and 60 as 1;
             // a zero timer shows 0.
-            if (s.TimerSec is { } sec) body.Children.Add(Ui.Body(L10n.L("minutes_short", (sec + 59) / 60), dim: true));
+            if (s.TimerSec is { } sec) body.Children.Add(Ui.Body(L10n.L("minutes_short", (sec + 59) / 60), muted: true));
 
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 12 };
             grid.Children.Add(Ui.Strong((step++).ToString()));
@@ -193,6 +193,6 @@ public static class RecipeDetail
             changed();
         });
         share.HorizontalAlignment = HorizontalAlignment.Left;
-        return Ui.Card(Ui.Stack(8, Ui.Body(L10n.L("share_link_hint"), dim: true), share));
+        return Ui.Card(Ui.Stack(8, Ui.Body(L10n.L("share_link_hint"), muted: true), share));
     }
 }

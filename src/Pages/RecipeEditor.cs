@@ -40,7 +40,7 @@ public static class RecipeEditor
     static Control Field(string label, Control field) => Ui.Stack(2,
         Ui.Body(label, true), field);
 
-    public static async Task<bool> ShowAsync(MainWindow window, OwnRecipe existing)
+    public static async Task<bool> ShowAsync(MainWindow window, OwnRecipe? existing = null)
     {
         var title = new TextBox { MaxLength = 100, Text = existing?.Title ?? "" };
         var intro = new TextBox { AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, MinHeight = 60, MaxLength = 1000, Text = existing?.Intro ?? "" };

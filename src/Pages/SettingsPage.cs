@@ -20,14 +20,14 @@ public sealed class SettingsPage : UserControl
             Ui.Title(L10n.L("settings_title")), AccountCard(),
             AppearanceCard(), UnitsCard(), AboutCard(), LegalCard());
         stack.Children.Add(Ui.Subtitle(L10n.L("promo_more_title")));
-        stack.Children.Add(Ui.Body(L10n.L("promo_more_intro"), secondary: true));
+        stack.Children.Add(Ui.Body(L10n.L("promo_more_intro"), muted: true));
         // Each promo gets its own card; the tuple keys are translation keys, and the URL is tagged
         // before opening.
         foreach (var (name, desc, action, url) in Promos)
         {
             var button = new Button { Content = L10n.L(action), Classes = { "accent" }, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
             button.Click += (_, _) => Ui.Open(WithUtm(url));
-            stack.Children.Add(Ui.Card(Ui.Stack(4, Ui.Strong(L10n.L(name)), Ui.Body(L10n.L(desc), secondary: true), button)));
+            stack.Children.Add(Ui.Card(Ui.Stack(4, Ui.Strong(L10n.L(name)), Ui.Body(L10n.L(desc), muted: true), button)));
         }
         Content = Ui.Page(stack);
     }
@@ -57,7 +57,7 @@ public sealed class SettingsPage : UserControl
             return Ui.Card(Ui.Stack(
                 6,
                 Ui.Subtitle(profile.Name),
-                Ui.Body(profile.Email, secondary: true),
+                Ui.Body(profile.Email, muted: true),
                 Ui.Plain(L10n.L("account_sign_out"), async (_, _) =>
                 {
                     // Cancelling the confirmation leaves the account untouched.
@@ -74,7 +74,7 @@ public sealed class SettingsPage : UserControl
         }
         return Ui.Card(Ui.Stack(6,
             Ui.Strong(L10n.L("account_guest")),
-            Ui.Body(L10n.L("sign_in_to_create"), secondary: true)));
+            Ui.Body(L10n.L("sign_in_to_create"), muted: true)));
     }
 
     private Control AppearanceCard()
@@ -137,7 +137,7 @@ public sealed class SettingsPage : UserControl
         return Ui.Card(
             Ui.Stack(4,
                 Ui.Strong(L10n.L("settings_version")),
-                Ui.Body("0.2.0", secondary: true),
+                Ui.Body("0.2.0", muted: true),
                 help));
     }
 
@@ -220,7 +220,7 @@ public static class UpdateWindow
                 panel.Children.Add(Ui.Body("• " + note));
             }
         }
-        panel.Children.Add(Ui.Body(L10n.L("update_how"), secondary: true));
+        panel.Children.Add(Ui.Body(L10n.L("update_how"), muted: true));
 
         var open = new Button { Content = L10n.L("update_now"), Classes = { "accent" } };
         var close = new Button { Content = L10n.L("done") };

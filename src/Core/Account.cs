@@ -1,0 +1,88 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+
+namespace ZaldaDex.Core;
+
+public sealed record Profile(string Name, string Email, string Theme, string Language);
+
+/// The account on the sign-in server: the browser signs in, and the token and profile it
+/// brings back are kept in the settings so a sign-in survives a restart.
+public sealed class Account
+{
+    private static readonly HttpClient Http = new();
+    private readonly Settings settings;
+    private readonly string server;
+    private readonly Action<string> open;
+
+    public Account(Settings settings, string server, Action<string> open)
+    {
+        this.settings = settings;
+        this.server = server;
+        this.open = open;
+        if (settings.Get("profile") is { } profile) Profile = JsonSerializer.Deserialize<Profile>(profile);
+    }
+
+    public string? Token => settings.Get("token");
+    public bool SignedIn => Token != null;
+    public Profile? Profile { get; private set; }
+
+    /// Opens the server's sign-in page in the browser, waits for its redirect to a loopback port
+    /// and answers it with a small page; true when a token came back and the profile was read.
+    public async Task<bool> SignInAsync(bool signUp, string doneTitle, string doneText, string with)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://localhost:{port}/");
+        listener.Start();
+        open($"{server}/account/signin?signup={(signUp ? "true" : "false")}&email={Uri.EscapeDataString(with)}"
+            + $"&redirect={Uri.EscapeDataString($"http://localhost:{port}/")}");
+
+        var context = await listener.GetContextAsync();
+        string? token = context.Request.QueryString["token"], error = context.Request.QueryString["error"];
+        var page = Encoding.UTF8.GetBytes($"<!doctype html><meta charset=\"utf-8\"><title>{WebUtility.HtmlEncode(doneTitle)}</title>"
+            + $"<h1>{WebUtility.HtmlEncode(doneTitle)}</h1><p>{WebUtility.HtmlEncode(doneText)}</p>");
+        context.Response.ContentType = "text/html; charset=utf-8";
+        await context.Response.OutputStream.WriteAsync(page);
+        context.Response.Close();
+        if (string.IsNullOrEmpty(token) || error != null) return false;
+
+        try
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, server + "/account/me");
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            using var response = await Http.SendAsync(request);
+            if (!response.IsSuccessStatusCode) return false;
+            Profile = await response.Content.ReadFromJsonAsync<Profile>(JsonSerializerOptions.Web);
+        }
+        catch (Exception e) when (e is HttpRequestException or JsonException or TaskCanceledException)
+        {
+            return false;
+        }
+        if (Profile == null) return false;
+        settings.Set("token", token);
+        settings.Set("profile", JsonSerializer.Serialize(Profile));
+        return true;
+    }
+
+    /// Tells the server, whatever it answers, then forgets the token and the profile.
+    public async Task SignOutAsync()
+    {
+        try
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, server + "/account/signout");
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
+            using var _ = await Http.SendAsync(request);
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { }
+        settings.Set("token", null);
+        settings.Set("profile", null);
+        Profile = null;
+    }
+}
