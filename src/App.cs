@@ -23,7 +23,7 @@ public sealed class App : Application
     {
         var server = Server;
         Settings = new Settings(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "cookbook", "settings.json"));
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "cookbook", "settings.json"));
         Account = new Account(Settings, server, Ui.Open);
         Api = new CookbookApi(Account, server);
         Favourites = new Favourites(Settings);
