@@ -38,9 +38,13 @@ public static class TestApp
     /// Starts the stand-in afresh (it forgets every account) and points the app at it.
     public static void StartServer()
     {
-        Server?.StopAsync().Wait();
-        Server = StandIn.Build(["--Logging:LogLevel:Default=Warning", "--urls", Url]);
-        Server.StartAsync().Wait();
+        // Started and stopped off the UI thread, whose context the blocked wait would hold.
+        Task.Run(async () =>
+        {
+            if (Server != null) await Server.StopAsync();
+            Server = StandIn.Build(["--Logging:LogLevel:Default=Warning", "--urls", Url]);
+            await Server.StartAsync();
+        }).Wait();
         Url = Server.Urls.First();
         Environment.SetEnvironmentVariable("COOKBOOK_SERVER", Url);
     }
@@ -81,9 +85,11 @@ public static class TestApp
     /// The update notice the last Open dismissed.
     public static Window UpdateNotice = null!;
 
-    /// A main window, shown, in English, on its first page, signed out with no favourites.
+    /// A main window, shown, in English, on its first page, signed out with no favourites and
+    /// a stand-in that has no accounts yet.
     public static MainWindow Open()
     {
+        StartServer();
         L10n.Use("en");
         if (App.Account.SignedIn) Run(App.Account.SignOutAsync().ContinueWith(_ => 0));
         Run(App.Session.RefreshAsync().ContinueWith(_ => 0));
