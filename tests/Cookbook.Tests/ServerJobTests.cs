@@ -162,8 +162,8 @@ public class ServerJobTests
         window.Show("mine");
         window.Click("Delete recipe");
         Dialog("", "Delete this recipe for good?").Click("Delete recipe");
-        TestApp.Until(() => window.Text().Contains("Recipe deleted."));
-        Assert.Contains("You have no recipes yet.", window.Text());
+        TestApp.Until(() => window.Text().Contains("You have no recipes yet."));
+        Assert.Contains("Recipe deleted.", window.Text());
     }
 
     [AvaloniaFact]
@@ -174,7 +174,8 @@ public class ServerJobTests
         window.All<Pages.RecipesPage>().Single().Select("chana-masala");
         Dispatcher.UIThread.RunJobs();
         window.Click("Make my own");
-        TestApp.Until(() => window.Text().Contains("The recipe is now among your recipes."));
+        TestApp.Until(() => App.Session.Mine.Count == 1);
+        Assert.Contains("The recipe is now among your recipes.", window.Text());
         Assert.Equal(["Chana masala"], App.Session.Mine.Select(r => r.Title.For("en")));
         Assert.Equal(1200, App.Session.Mine.Single().Steps[2].TimerSec);
     }
@@ -249,7 +250,7 @@ public class ServerJobTests
         window.All<Pages.RecipesPage>().Single().Select("chicken-tacos");
         Dispatcher.UIThread.RunJobs();
         window.Click("♡");
-        TestApp.Until(() => App.Favourites.Has("chicken-tacos"));
+        TestApp.Until(() => window.All<Button>().Any(b => b.Content as string == "♥"));
         Assert.Equal(["lentil-soup", "chicken-tacos"], TestApp.Run(App.Api.LoadAsync())!.Favourites);
     }
 
