@@ -55,9 +55,7 @@ public sealed class Account
 
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, server + "/account/me");
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            using var response = await Http.SendAsync(request);
+            using var response = await SendAsync(HttpMethod.Get, "/account/me", token);
             if (!response.IsSuccessStatusCode) return false;
             Profile = await response.Content.ReadFromJsonAsync<Profile>(JsonSerializerOptions.Web);
         }
@@ -76,13 +74,18 @@ public sealed class Account
     {
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, server + "/account/signout");
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
-            using var _ = await Http.SendAsync(request);
+            using var _ = await SendAsync(HttpMethod.Post, "/account/signout", Token);
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { }
         settings.Set("token", null);
         settings.Set("profile", null);
         Profile = null;
+    }
+
+    private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, string? token)
+    {
+        using var request = new HttpRequestMessage(method, server + path);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return await Http.SendAsync(request);
     }
 }
