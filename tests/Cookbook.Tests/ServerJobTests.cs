@@ -36,7 +36,7 @@ public class ServerJobTests
         var own = new OwnRecipe("", title, "", null, null, 2, 5, 10, "easy", [], [], null, null, null, null, false,
             [new OwnIngredient("Oats", 100, "g", "linear", null, null)], [new OwnStep("Stir.", timerSec, "cook")]);
         var id = TestApp.Run(App.Api.CreateAsync(own)).Id!;
-        TestApp.Run(App.Session.RefreshAsync().ContinueWith(_ => 0));
+        TestApp.Run(App.Session.RefreshAsync());
         return id;
     }
 
@@ -47,9 +47,9 @@ public class ServerJobTests
         var window = SignIn(email);
         Assert.Contains("Signed in as Anna", window.Text());
         Assert.Contains("You have no recipes yet.", window.Text());
-        TestApp.Run(App.Account.SignOutAsync().ContinueWith(_ => 0));
+        TestApp.Run(App.Account.SignOutAsync());
         Assert.Contains("Signed in as", SignIn(email, signUp: false, window).Text());
-        TestApp.Run(App.Account.SignOutAsync().ContinueWith(_ => 0));
+        TestApp.Run(App.Account.SignOutAsync());
         Assert.Contains("Sign-in failed.", SignIn(NewAddress("nobody"), signUp: false, window).Text());
         Assert.Contains("Sign-in failed.", SignIn("", signUp: false, window).Text());
         Assert.False(App.Account.SignedIn);
@@ -94,12 +94,12 @@ public class ServerJobTests
         var settings = new Settings(Path.Combine(TestApp.Folder, "config", "cookbook", "settings.json"));
         var account = new Account(settings, TestApp.Url, _ => { });
         var session = new CookbookSession(account, new CookbookApi(account, TestApp.Url), new Favourites(settings));
-        TestApp.Run(session.RefreshAsync().ContinueWith(_ => 0));
+        TestApp.Run(session.RefreshAsync());
         Assert.Equal("Kim", account.Profile!.Name);
         Assert.Equal(["Soup"], session.Mine.Select(r => r.Title.For("en")));
 
         TestApp.StartServer();
-        TestApp.Run(App.Session.RefreshAsync().ContinueWith(_ => 0));
+        TestApp.Run(App.Session.RefreshAsync());
         window.Show("mine");
         Assert.Contains("Please sign in again.", window.Text());
     }
@@ -185,7 +185,7 @@ public class ServerJobTests
     {
         var window = SignIn(NewAddress("bea"));
         var id = Create("Bea's bread");
-        TestApp.Run(App.Account.SignOutAsync().ContinueWith(_ => 0));
+        TestApp.Run(App.Account.SignOutAsync());
         SignIn(NewAddress("carl"), window: window);
         window.Show("mine");
         window.All<Pages.RecipesPage>().Single().Select(id);
@@ -211,7 +211,7 @@ public class ServerJobTests
         var window = SignIn(NewAddress("paul"));
         var id = Create("Salad");
         Assert.True(TestApp.Run(App.Api.UploadPhotoAsync(id, Photos.Prepare(path)!)).Ok);
-        TestApp.Run(App.Session.RefreshAsync().ContinueWith(_ => 0));
+        TestApp.Run(App.Session.RefreshAsync());
         window.Show("mine");
         TestApp.Until(() => window.All<Image>().Count() == 2);
 

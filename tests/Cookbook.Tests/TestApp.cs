@@ -75,10 +75,17 @@ public static class TestApp
         }
     }
 
+    /// Waits on the UI thread for the task.
+    public static void Run(Task task)
+    {
+        Until(() => task.IsCompleted);
+        task.GetAwaiter().GetResult();
+    }
+
     /// Waits on the UI thread for the task and gives its result.
     public static T Run<T>(Task<T> task)
     {
-        Until(() => task.IsCompleted);
+        Run((Task)task);
         return task.Result;
     }
 
@@ -91,8 +98,8 @@ public static class TestApp
     {
         StartServer();
         L10n.Use("en");
-        if (App.Account.SignedIn) Run(App.Account.SignOutAsync().ContinueWith(_ => 0));
-        Run(App.Session.RefreshAsync().ContinueWith(_ => 0));
+        if (App.Account.SignedIn) Run(App.Account.SignOutAsync());
+        Run(App.Session.RefreshAsync());
         App.Favourites.ReplaceAll([]);
         App.Favourites.Imperial = false;
         var window = new MainWindow();
