@@ -64,12 +64,12 @@ public sealed class MainWindow : Window
         else message.ClearValue(TextBlock.ForegroundProperty);
     }
 
-    /// Says `done` when the call worked, else its error or a generic failure; true when it worked.
+    /// Says `done` (or clears the line) when the call worked, else its error or a generic failure; true when it worked.
     public bool Said(CookbookApi.Result result, string? done = null)
     {
         if (result.Ok)
         {
-            if (done != null) Say(done);
+            Say(done ?? "");
             return true;
         }
         Say(result.Error ?? L10n.L("failed"), true);

@@ -31,7 +31,7 @@ public sealed class Account
     public Profile? Profile { get; private set; }
 
     /// Opens the server's sign-in page in the browser, waits for its redirect to a loopback port
-    /// and answers it with a small page; true when a token came back and the profile was read.
+    /// and answers it with a small page (an empty one unless it brought a token); true when a token came back and the profile was read.
     public async Task<bool> SignInAsync(bool signUp, string doneTitle, string doneText, string with)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -46,12 +46,13 @@ public sealed class Account
 
         var context = await listener.GetContextAsync();
         string? token = context.Request.QueryString["token"], error = context.Request.QueryString["error"];
-        var page = Encoding.UTF8.GetBytes($"<!doctype html><meta charset=\"utf-8\"><title>{WebUtility.HtmlEncode(doneTitle)}</title>"
+        bool brought = !string.IsNullOrEmpty(token) && error == null;
+        var page = !brought ? [] : Encoding.UTF8.GetBytes($"<!doctype html><meta charset=\"utf-8\"><title>{WebUtility.HtmlEncode(doneTitle)}</title>"
             + $"<h1>{WebUtility.HtmlEncode(doneTitle)}</h1><p>{WebUtility.HtmlEncode(doneText)}</p>");
         context.Response.ContentType = "text/html; charset=utf-8";
         await context.Response.OutputStream.WriteAsync(page);
         context.Response.Close();
-        if (string.IsNullOrEmpty(token) || error != null) return false;
+        if (!brought) return false;
 
         try
         {

@@ -30,7 +30,7 @@ public static class StandIn
             lock (state)
             {
                 var known = state.Accounts.ContainsKey(email);
-                string? error = email.Length == 0 ? "no_email" : signup && known ? "account_exists" : !signup && !known ? "unknown_account" : null;
+                string? error = email.Split('@')[0].Length == 0 ? "no_email" : signup && known ? "account_exists" : !signup && !known ? "unknown_account" : null;
                 if (error != null) return Results.Redirect(redirect + "?error=" + error);
                 var language = request.Headers.AcceptLanguage.ToString().StartsWith("de") ? "de" : "en";
                 if (!known)

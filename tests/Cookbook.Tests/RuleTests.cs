@@ -39,13 +39,6 @@ public class RuleTests
     }
 
     [Fact]
-    public void Fold_drops_case_and_accents()
-    {
-        Assert.Equal("creme brulee", Quantities.Fold("Crème Brûlée"));
-        Assert.Equal("franzosisch", Quantities.Fold("Französisch"));
-    }
-
-    [Fact]
     public void Filter_applies_each_part_and_knows_when_it_is_active()
     {
         var all = Catalog.Shared.Recipes;

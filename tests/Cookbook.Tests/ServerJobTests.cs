@@ -18,6 +18,7 @@ public class ServerJobTests
     static MainWindow SignIn(string email, bool signUp = true, MainWindow? window = null)
     {
         window ??= TestApp.Open();
+        window.Say("");
         window.Show("mine");
         window.All<TextBox>().Single().Text = email;
         window.Click(signUp ? "Create account" : "Sign in");
@@ -41,7 +42,7 @@ public class ServerJobTests
     }
 
     [AvaloniaFact]
-    public void Create_account_then_sign_in_again_and_fail_with_unknown_or_empty_addresses()
+    public void Create_account_then_sign_in_again_and_fail_with_unknown_or_nameless_addresses()
     {
         var email = NewAddress("anna");
         var window = SignIn(email);
@@ -51,7 +52,7 @@ public class ServerJobTests
         Assert.Contains("Signed in as", SignIn(email, signUp: false, window).Text());
         TestApp.Run(App.Account.SignOutAsync());
         Assert.Contains("Sign-in failed.", SignIn(NewAddress("nobody"), signUp: false, window).Text());
-        Assert.Contains("Sign-in failed.", SignIn("", signUp: false, window).Text());
+        Assert.Contains("Sign-in failed.", SignIn("@example.org", window: window).Text());
         Assert.False(App.Account.SignedIn);
     }
 
@@ -130,6 +131,7 @@ public class ServerJobTests
         editor.All<ComboBox>().Last().SelectedIndex = Array.IndexOf(OwnModel.Units, "taste");
         editor.Click("Save");
         TestApp.Until(() => window.Text().Contains("Porridge"));
+        Assert.DoesNotContain("A recipe needs a title", window.Text());
         var own = App.Session.State!.Recipes.Single();
         Assert.Equal(90, own.Steps.Single().TimerSec);
         Assert.Equal([1.5, null], own.Ingredients.Select(i => i.Qty));

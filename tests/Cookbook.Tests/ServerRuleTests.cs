@@ -9,12 +9,14 @@ namespace ZaldaDex.Cookbook.Tests;
 public class ServerRuleTests
 {
     static int accounts;
+    static Task<string> page = null!;
 
-    /// Settings in a file of its own, and an account whose "browser" follows the sign-in redirects.
+    /// Settings in a file of its own, and an account whose "browser" follows the sign-in redirects
+    /// and keeps the page it ends on.
     static (Settings, Account) Fresh(string server)
     {
         var settings = new Settings(Path.Combine(TestApp.Folder, $"rules{++accounts}.json"));
-        return (settings, new Account(settings, server, url => _ = new HttpClient().GetAsync(url)));
+        return (settings, new Account(settings, server, url => page = new HttpClient().GetStringAsync(url)));
     }
 
     static async Task<(Settings Settings, Account Account, CookbookApi Api)> SignedUp()
@@ -25,13 +27,13 @@ public class ServerRuleTests
     }
 
     [AvaloniaFact]
-    public async Task Sign_in_fails_for_an_unknown_address_and_an_existing_sign_up()
+    public async Task A_sign_up_to_an_existing_address_fails_with_an_empty_page()
     {
-        var (_, account) = Fresh(TestApp.Url);
-        Assert.False(await account.SignInAsync(false, "Done", "", "nobody@example.org"));
-        Assert.False(account.SignedIn);
         var (_, known, _) = await SignedUp();
-        Assert.False(await Fresh(TestApp.Url).Item2.SignInAsync(true, "Done", "", known.Profile!.Email));
+        var (_, account) = Fresh(TestApp.Url);
+        Assert.False(await account.SignInAsync(true, "Done", "", known.Profile!.Email));
+        Assert.False(account.SignedIn);
+        Assert.Equal("", await page);
     }
 
     [AvaloniaFact]
