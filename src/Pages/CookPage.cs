@@ -99,7 +99,7 @@ public sealed class CookPage : UserControl
             Text = L10n.L("cook_step_of", index + 1, recipe.Steps.Count) + " · " + catalog.Stage(step.Stage, L10n.Language),
             FontWeight = FontWeight.SemiBold,
         };
-        label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable("SystemAccentColorLight1"));
+        label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable("SystemAccentColorLight1", c => c is Color color ? new SolidColorBrush(color) : null));
         var stack = Ui.Stack(20, label,
             new TextBlock { Text = step.Text.For(L10n.Language), FontSize = 30, TextWrapping = TextWrapping.Wrap, LineHeight = 42 });
         // Steps without TimerSec show no timer card.

@@ -121,6 +121,8 @@ public class CatalogueJobTests
         Dispatcher.UIThread.RunJobs();
         window.Click("Start cooking");
         Assert.Contains("Step 1 of 4 · Preparation", window.Text());
+        var label = window.All<TextBlock>().Single(t => t.Text == "Step 1 of 4 · Preparation");
+        Assert.Equal(label.FindResource("SystemAccentColorLight1"), (label.Foreground as Avalonia.Media.ISolidColorBrush)?.Color);
         Assert.Contains("250 ml Cream", window.Text());
         Assert.Equal(1, window.All<CookPage>().Single().All<ProgressBar>().Single().Value);
         window.Click("Next");
