@@ -79,7 +79,7 @@ public static class Ui {
     /// so nothing is reported to the caller.
     /// </summary>
     public static void Open(string url) {
-        try { Process.Start(new ProcessStartInfo("xdg-open", url) { UseShellExecute = false }); }
+        try { Process.Start(new ProcessStartInfo("xdg-open", [url]) { UseShellExecute = false }); }
         catch (Exception) { }
     }
 }

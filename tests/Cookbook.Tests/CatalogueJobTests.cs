@@ -192,10 +192,12 @@ public class CatalogueJobTests
         window.Click("Visit the website");
         foreach (var button in window.All<Button>().Where(b => b.Content as string == "Open app").ToList())
             button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-        TestApp.Until(() => File.Exists(TestApp.OpenedLog) && File.ReadAllLines(TestApp.OpenedLog).Length == 5);
+        Ui.Open("https://cookbook.zaldadex.com/download/Cookbook 0.3.0.tar.gz");
+        TestApp.Until(() => File.Exists(TestApp.OpenedLog) && File.ReadAllLines(TestApp.OpenedLog).Length == 6);
         var opened = File.ReadAllLines(TestApp.OpenedLog);
         Assert.Contains("https://cookbook.zaldadex.com/help?utm_source=native-app&utm_medium=settings&utm_campaign=cookbook", opened);
         Assert.Contains("https://pets.zaldadex.com/?utm_source=native-app&utm_medium=settings&utm_campaign=cookbook", opened);
+        Assert.Contains("https://cookbook.zaldadex.com/download/Cookbook 0.3.0.tar.gz", opened);
     }
 
     [AvaloniaFact]
