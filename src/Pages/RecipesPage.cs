@@ -173,13 +173,13 @@ public sealed class RecipesPage : UserControl
         {
             // Marks rows that came from the shared list on the Mine screen, matched by Id, so the
             // user can tell them from their own.
-            var mine = mode == RecipesMode.Mine && App.Session.Shared.Any(x => x.Id == r.Id);
+            var sharedWithMe = mode == RecipesMode.Mine && App.Session.Shared.Any(x => x.Id == r.Id);
             // The separator after the cuisine is left out when the cuisine has no text in the
             // current language, so the line never starts with " · ".
             var sub = $"{r.Cuisine.For(L10n.Language)}{(r.Cuisine.For(L10n.Language).Length > 0 ? " · " : "")}{L10n.L("minutes_short", r.Minutes)} · {catalog.Level(r.Difficulty, L10n.Language)}";
             var text = Ui.Stack(2,
                 Ui.Strong(r.Title.For(L10n.Language)),
-                Ui.Body(mine ? L10n.L("shared_with_me") + " · " + sub : sub, muted: true));
+                Ui.Body(sharedWithMe ? L10n.L("shared_with_me") + " · " + sub : sub, muted: true));
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 12, Margin = new Thickness(0, 6) };
             row.Children.Add(Photos.Thumb(r, 48));
             Grid.SetColumn(text, 1);
