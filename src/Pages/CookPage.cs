@@ -111,7 +111,7 @@ public sealed class CookPage : UserControl
             stack.Children.Add(Ui.Strong(L10n.L("ingredients_title")));
             // Quantities are scaled from the recipe's own servings to the chosen servings, for
             // example 4 to 2 halves each amount.
-            stack.Children.Add(Ui.Stack(4, recipe.Ingredients.Select(i => (Avalonia.Controls.Control)Ui.Body(Quantities.Line(
+            stack.Children.Add(Ui.Stack(4, recipe.Ingredients.Select(i => Ui.Body(Quantities.Line(
                 catalog, i, recipe.Servings, servings, L10n.Language, L10n.Culture, imperial), wrap: false)).ToArray()));
         }
         if (last)
