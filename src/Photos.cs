@@ -37,8 +37,8 @@ public static class Photos {
             using var source = Orient(decoded, origin);
             // The full image has a 1600 side and about a 1.9 MB budget; the thumbnail has a 320
             // side and about 380 KB.
-            var full = Jpeg(source, 1600, 1_900_000);
-            var thumb = Jpeg(source, 320, 380_000);
+            var full = Jpeg(source, PhotoForm.MaxSide, PhotoForm.MaxBytes);
+            var thumb = Jpeg(source, PhotoForm.ThumbSide, PhotoForm.MaxThumbBytes);
             return full != null && thumb != null ? new PhotoFiles(full, thumb) : null;
         } catch (Exception) { return null; }
     }
