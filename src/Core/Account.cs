@@ -32,7 +32,7 @@ public sealed class Account
 
     /// Opens the server's sign-in page in the browser, waits for its redirect to a loopback port
     /// and answers it with a small page (an empty one unless it brought a token); true when a token came back and the profile was read.
-    public async Task<bool> SignInAsync(bool signUp, string doneTitle, string doneText, string with)
+    public async Task<bool> SignInAsync(bool signUp, string doneTitle, string doneText, string email)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -41,7 +41,7 @@ public sealed class Account
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://localhost:{port}/");
         listener.Start();
-        open($"{server}/account/signin?signup={(signUp ? "true" : "false")}&email={Uri.EscapeDataString(with)}"
+        open($"{server}/account/signin?signup={(signUp ? "true" : "false")}&email={Uri.EscapeDataString(email)}"
             + $"&redirect={Uri.EscapeDataString($"http://localhost:{port}/")}");
 
         var context = await listener.GetContextAsync();

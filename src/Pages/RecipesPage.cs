@@ -107,8 +107,8 @@ public sealed class RecipesPage : UserControl
 
     Control SignInPage()
     {
-        var slot = SignInPanel.Create(App.Account, async (signUp, with) =>
-            await AfterSignInAsync(await App.Account.SignInAsync(signUp, L10n.L("account_browser_done_title"), L10n.L("account_browser_done_text"), with)),
+        var slot = SignInPanel.Create(App.Account, async (signUp, email) =>
+            await AfterSignInAsync(await App.Account.SignInAsync(signUp, L10n.L("account_browser_done_title"), L10n.L("account_browser_done_text"), email)),
             () => AfterSignInAsync(true));
 
         return Ui.Page(Ui.Stack(12, Ui.Title(L10n.L("tab_mine")), Ui.Body(L10n.L("sign_in_to_create")), slot));
